@@ -2,6 +2,8 @@ using System;
 using C5;
 using ILGPU;
 using ILGPU.Runtime;
+using Index1 = ILGPU.Index1D;
+using Index2 = ILGPU.Index2D;
 
 namespace ImageTileCropper
 {
@@ -17,20 +19,20 @@ namespace ImageTileCropper
         /// device must exist by then.
         /// </summary>
         static Action<Index1, ArrayView<int>, int> clearArrayKernel = HardwareAcceleratorManager.GPUAccelerator.LoadAutoGroupedStreamKernel<Index1, ArrayView<int>, int>(clearArrayStrategy);
-        static Action<Index2, ArrayView2D<byte>, ArrayView2D<byte>> copyMemoryBufferKernel = HardwareAcceleratorManager.GPUAccelerator.LoadAutoGroupedStreamKernel<Index2, ArrayView2D<byte>, ArrayView2D<byte>>(copyMemoryBufferStrategy);
-        static Action<Index2, ArrayView2D<byte>, Index2, byte> clearAreaKernel = HardwareAcceleratorManager.GPUAccelerator.LoadAutoGroupedStreamKernel<Index2, ArrayView2D<byte>, Index2, byte>(clearAreaStrategy);
-        static Action<KernelConfig, ArrayView2D<byte>, int, int, ArrayView<int>> countPixelsInAreaKernel = HardwareAcceleratorManager.GPUAccelerator.LoadStreamKernel<ArrayView2D<byte>, int, int, ArrayView<int>>(countPixelsInAreaStrategy);
-        static Action<Index1, ArrayView2D<byte>, ArrayView<int>> getMinXStep1Kernel = HardwareAcceleratorManager.GPUAccelerator.LoadAutoGroupedStreamKernel<Index1, ArrayView2D<byte>, ArrayView<int>>(getMinXStep1);
+        static Action<Index2, ArrayView2D<byte, Stride2D.DenseY>, ArrayView2D<byte, Stride2D.DenseY>> copyMemoryBufferKernel = HardwareAcceleratorManager.GPUAccelerator.LoadAutoGroupedStreamKernel<Index2, ArrayView2D<byte, Stride2D.DenseY>, ArrayView2D<byte, Stride2D.DenseY>>(copyMemoryBufferStrategy);
+        static Action<Index2, ArrayView2D<byte, Stride2D.DenseY>, Index2, byte> clearAreaKernel = HardwareAcceleratorManager.GPUAccelerator.LoadAutoGroupedStreamKernel<Index2, ArrayView2D<byte, Stride2D.DenseY>, Index2, byte>(clearAreaStrategy);
+        static Action<KernelConfig, ArrayView2D<byte, Stride2D.DenseY>, int, int, ArrayView<int>> countPixelsInAreaKernel = HardwareAcceleratorManager.GPUAccelerator.LoadStreamKernel<ArrayView2D<byte, Stride2D.DenseY>, int, int, ArrayView<int>>(countPixelsInAreaStrategy);
+        static Action<Index1, ArrayView2D<byte, Stride2D.DenseY>, ArrayView<int>> getMinXStep1Kernel = HardwareAcceleratorManager.GPUAccelerator.LoadAutoGroupedStreamKernel<Index1, ArrayView2D<byte, Stride2D.DenseY>, ArrayView<int>>(getMinXStep1);
         static Action<Index1, ArrayView<int>, ArrayView<int>, int> getMinXStep2Kernel = HardwareAcceleratorManager.GPUAccelerator.LoadAutoGroupedStreamKernel<Index1, ArrayView<int>, ArrayView<int>, int>(getMinXStep2);
-        static Action<Index1, ArrayView2D<byte>, ArrayView2D<int>, int, int, int> getCandidatesNewTilesKernel = HardwareAcceleratorManager.GPUAccelerator.LoadAutoGroupedStreamKernel<Index1, ArrayView2D<byte>, ArrayView2D<int>, int, int, int>(getCandidatesNewTiles);
+        static Action<Index1, ArrayView2D<byte, Stride2D.DenseY>, ArrayView2D<int, Stride2D.DenseY>, int, int, int> getCandidatesNewTilesKernel = HardwareAcceleratorManager.GPUAccelerator.LoadAutoGroupedStreamKernel<Index1, ArrayView2D<byte, Stride2D.DenseY>, ArrayView2D<int, Stride2D.DenseY>, int, int, int>(getCandidatesNewTiles);
 
-        private MemoryBuffer<int> minLine;
-        private MemoryBuffer<int> min;
-        private MemoryBuffer2D<byte> bpBuffer;
-        private MemoryBuffer2D<byte> tmpBpBuffer;
+        private MemoryBuffer1D<int, Stride1D.Dense> minLine;
+        private MemoryBuffer1D<int, Stride1D.Dense> min;
+        private MemoryBuffer2D<byte, Stride2D.DenseY> bpBuffer;
+        private MemoryBuffer2D<byte, Stride2D.DenseY> tmpBpBuffer;
 
-        private MemoryBuffer2D<int> NewTilesSmall;
-        private MemoryBuffer2D<int> NewTilesBig;
+        private MemoryBuffer2D<int, Stride2D.DenseY> NewTilesSmall;
+        private MemoryBuffer2D<int, Stride2D.DenseY> NewTilesBig;
 
         private int[,] NewTilesSmallCPU;
         private int[,] NewTilesBigCPU;
@@ -44,20 +46,20 @@ namespace ImageTileCropper
         {
             sizeSmall = sizeS;
             sizeBig = sizeB;
-            minLine = HardwareAcceleratorManager.GPUAccelerator.Allocate<int>(b.GetLength(1));
-            bpBuffer = HardwareAcceleratorManager.GPUAccelerator.Allocate<byte>(b.GetLength(0), b.GetLength(1));
-            tmpBpBuffer = HardwareAcceleratorManager.GPUAccelerator.Allocate<byte>(b.GetLength(0), b.GetLength(1));
+            minLine = HardwareAcceleratorManager.GPUAccelerator.Allocate1D<int>(b.GetLength(1));
+            bpBuffer = HardwareAcceleratorManager.GPUAccelerator.Allocate2DDenseY<byte>(new LongIndex2D(b.GetLength(0), b.GetLength(1)));
+            tmpBpBuffer = HardwareAcceleratorManager.GPUAccelerator.Allocate2DDenseY<byte>(new LongIndex2D(b.GetLength(0), b.GetLength(1)));
             // Slot 0 gets the leftmost x and slot 2 its row; slot 1 is never written.
-            min = HardwareAcceleratorManager.GPUAccelerator.Allocate<int>(3);
+            min = HardwareAcceleratorManager.GPUAccelerator.Allocate1D<int>(3);
             // One row per tried vertical offset; the three columns hold the top covered row, the
             // bottom covered row and the pixel count.
-            NewTilesSmall = HardwareAcceleratorManager.GPUAccelerator.Allocate<int>(sizeSmall, 3);
-            NewTilesBig = HardwareAcceleratorManager.GPUAccelerator.Allocate<int>(sizeBig, 3);
+            NewTilesSmall = HardwareAcceleratorManager.GPUAccelerator.Allocate2DDenseY<int>(new LongIndex2D(sizeSmall, 3));
+            NewTilesBig = HardwareAcceleratorManager.GPUAccelerator.Allocate2DDenseY<int>(new LongIndex2D(sizeBig, 3));
             NewTilesSmallCPU = new int[sizeSmall, 3];
             NewTilesBigCPU = new int[sizeBig, 3];
             // bpBuffer keeps the original mask and is never changed after this; each step rebuilds
             // its state in tmpBpBuffer.
-            bpBuffer.CopyFrom(b, Index2.Zero, Index2.Zero, bpBuffer.Extent);
+            bpBuffer.CopyFromCPU(b);
             pixelCount = 0;
             for (int x = 0; x < b.GetLength(0); x++)
             {
@@ -73,7 +75,7 @@ namespace ImageTileCropper
         public ArrayList<CropNode> Execute(CropNode n)
         {
             // The root step reads the original mask directly; later steps use the scratch copy.
-            MemoryBuffer2D<byte> outputBPBuffer = tmpBpBuffer;
+            MemoryBuffer2D<byte, Stride2D.DenseY> outputBPBuffer = tmpBpBuffer;
             if (null == n)
             {
                 outputBPBuffer = bpBuffer;
@@ -97,17 +99,17 @@ namespace ImageTileCropper
             }
 
             //Invokes the GPU kernel
-            getMinXStep1Kernel((Index1)outputBPBuffer.Extent.Y, outputBPBuffer, minLine);
+            getMinXStep1Kernel((Index1)outputBPBuffer.Extent.Y, outputBPBuffer, minLine.View);
             HardwareAcceleratorManager.GPUAccelerator.Synchronize();
             int startY = 0;
             // The parent's row is passed so that ties on x go to the nearest later row.
             if (null != n) startY = n.Y;
-            getMinXStep2Kernel(1, minLine, min, startY);
+            getMinXStep2Kernel(1, minLine.View, min.View, startY);
             HardwareAcceleratorManager.GPUAccelerator.Synchronize();
             int minX;
             int minY;
-            min.CopyTo(out minX, 0);
-            min.CopyTo(out minY, 2);
+            minX = min.GetAsArray1D()[0];
+            minY = min.GetAsArray1D()[2];
             
             //Copies the data back to the CPU and generates the nodes
             ArrayList<CropNode> result = new ArrayList<CropNode>();
@@ -119,8 +121,8 @@ namespace ImageTileCropper
                 getCandidatesNewTilesKernel(sizeSmall, outputBPBuffer, NewTilesSmall, minX, minY - sizeSmall + 1, sizeSmall);
                 getCandidatesNewTilesKernel(sizeBig, outputBPBuffer, NewTilesBig, minX, minY - sizeBig + 1, sizeBig);
                 HardwareAcceleratorManager.GPUAccelerator.Synchronize();
-                NewTilesSmall.CopyTo(NewTilesSmallCPU, Index2.Zero, Index2.Zero, NewTilesSmall.Extent);
-                NewTilesBig.CopyTo(NewTilesBigCPU, Index2.Zero, Index2.Zero, NewTilesBig.Extent);
+                NewTilesSmall.CopyToCPU(NewTilesSmallCPU);
+                NewTilesBig.CopyToCPU(NewTilesBigCPU);
                 selectCandidates(n, result, NewTilesSmallCPU, minX, minY, sizeSmall, sizeBig, sizeSmall, pixelCount, CropNode.MaxAddedPerCycle);
                 selectCandidates(n, result, NewTilesBigCPU, minX, minY, sizeSmall, sizeBig, sizeBig, pixelCount, CropNode.MaxAddedPerCycle);
             }
@@ -128,7 +130,7 @@ namespace ImageTileCropper
             {
                 getCandidatesNewTilesKernel(sizeBig, outputBPBuffer, NewTilesBig, minX, minY - sizeBig + 1, sizeBig);
                 HardwareAcceleratorManager.GPUAccelerator.Synchronize();
-                NewTilesBig.CopyTo(NewTilesBigCPU, Index2.Zero, Index2.Zero, NewTilesBig.Extent);
+                NewTilesBig.CopyToCPU(NewTilesBigCPU);
                 selectCandidates(n, result, NewTilesBigCPU, minX, minY, sizeSmall, sizeBig, sizeBig, pixelCount, CropNode.MaxAddedPerCycle);
             }
 
@@ -153,7 +155,7 @@ namespace ImageTileCropper
         /// <param name="buffer">Image to modify</param>
         /// <param name="offset">Offset of the top-left corner of the region to modify</param>
         /// <param name="value">Value to write</param>
-        private static void clearAreaStrategy(Index2 index, ArrayView2D<byte> buffer, Index2 offset, byte value)
+        private static void clearAreaStrategy(Index2 index, ArrayView2D<byte, Stride2D.DenseY> buffer, Index2 offset, byte value)
         {
             int x = index.X + offset.X;
             if (x < 0 || x >= buffer.Extent.X)
@@ -175,7 +177,7 @@ namespace ImageTileCropper
         /// <param name="index">Index of the thread</param>
         /// <param name="source">The input image</param>
         /// <param name="target">The output image</param>
-        private static void copyMemoryBufferStrategy(Index2 index, ArrayView2D<byte> source, ArrayView2D<byte> target)
+        private static void copyMemoryBufferStrategy(Index2 index, ArrayView2D<byte, Stride2D.DenseY> source, ArrayView2D<byte, Stride2D.DenseY> target)
         {
             target[index] = source[index];
         }
@@ -187,10 +189,10 @@ namespace ImageTileCropper
         /// <param name="x">Region to check</param>
         /// <param name="y">Region to check</param>
         /// <param name="output">Place to store the counters</param>
-        private static void countPixelsInAreaStrategy(ArrayView2D<byte> buffer, int x, int y, ArrayView<int> output)
+        private static void countPixelsInAreaStrategy(ArrayView2D<byte, Stride2D.DenseY> buffer, int x, int y, ArrayView<int> output)
         {
             bool pixel;
-            if (x + Grid.GlobalIndex.X < 0 || x + Grid.GlobalIndex.X >= buffer.Width || y + Grid.GlobalIndex.Y < 0 || y + Grid.GlobalIndex.Y >= buffer.Height)
+            if (x + Grid.GlobalIndex.X < 0 || x + Grid.GlobalIndex.X >= buffer.Extent.X || y + Grid.GlobalIndex.Y < 0 || y + Grid.GlobalIndex.Y >= buffer.Extent.Y)
             {
                 pixel = false;
             }
@@ -215,12 +217,12 @@ namespace ImageTileCropper
         /// <param name="index">Index of the thread</param>
         /// <param name="buffer">Image to check</param>
         /// <param name="minxsL">Rows to store results</param>
-        private static void getMinXStep1(Index1 index, ArrayView2D<byte> buffer, ArrayView<int> minxsL)
+        private static void getMinXStep1(Index1 index, ArrayView2D<byte, Stride2D.DenseY> buffer, ArrayView<int> minxsL)
         {
             // int.MaxValue marks a row with no uncovered pixel, so step 2 never picks it while any
             // other row has one.
             minxsL[index] = int.MaxValue;
-            for (int i = 0; i < buffer.Width; i++)
+            for (int i = 0; i < buffer.Extent.X; i++)
             {
                 if (buffer[i, (int)index] == 1)
                 {
@@ -283,7 +285,7 @@ namespace ImageTileCropper
         /// <param name="offX">x to check</param>
         /// <param name="offY">starting y to check</param>
         /// <param name="size">size of the tile</param>
-        private static void getCandidatesNewTiles(Index1 index, ArrayView2D<byte> source, ArrayView2D<int> eval, int offX, int offY, int size)
+        private static void getCandidatesNewTiles(Index1 index, ArrayView2D<byte, Stride2D.DenseY> source, ArrayView2D<int, Stride2D.DenseY> eval, int offX, int offY, int size)
         {
             // These defaults stay when the tile's top row is above the image: no rows, no pixels.
             eval[index, 0] = int.MaxValue;
@@ -294,9 +296,9 @@ namespace ImageTileCropper
             int endX = offX + size;
             // Clips at the right and bottom edges so that edge tiles count only pixels inside the
             // image.
-            if (endX >= source.Width) endX = (int)source.Width;
+            if (endX >= source.Extent.X) endX = (int)source.Extent.X;
             int endY = y + size;
-            if (endY > source.Height) endY = (int)source.Height;
+            if (endY > source.Extent.Y) endY = (int)source.Extent.Y;
             //It's better to store the results in local variables than in the array and only store the final result at the end
             int count = 0;
             int eY = int.MaxValue;
