@@ -1,5 +1,6 @@
 using ILGPU;
 using ILGPU.Runtime;
+using ILGPU.Runtime.CPU;
 using ILGPU.Runtime.Cuda;
 using ILGPU.Runtime.OpenCL;
 
@@ -15,6 +16,12 @@ namespace ImageTileCropper
 
         static private Context context { get; set; }
 
+        /// <summary>
+        /// When true, ILGPU's CPU accelerator is used if neither a CUDA device nor an OpenCL GPU is
+        /// found; it stands in for a GPU on machines that have none.
+        /// </summary>
+        public static bool UseCPUAccelerator = false;
+
         public static Accelerator GPUAccelerator
         {
             get
@@ -27,24 +34,24 @@ namespace ImageTileCropper
         private static void getGPUAccelerator()
         {
             if (gpuAccelerator != null) return;
-            if (CudaAccelerator.CudaAccelerators.Length > 0)
+            if (context == null) context = Context.Create(builder => builder.AllAccelerators());
+            if (context.GetCudaDevices().Count > 0)
             {
-                if (context == null) context = new Context();
-                gpuAccelerator = Accelerator.Create(context, CudaAccelerator.CudaAccelerators[0]);
+                gpuAccelerator = context.CreateCudaAccelerator(0);
             }
             else
             {
                 // Every OpenCL GPU in the list creates an accelerator, and each one replaces the
                 // previous.
-                foreach (var i in CLAccelerator.CLAccelerators)
+                foreach (var i in context.GetCLDevices())
                 {
                     if (i.DeviceType == CLDeviceType.CL_DEVICE_TYPE_GPU)
                     {
-                        if (context == null) context = new Context();
-                        gpuAccelerator = Accelerator.Create(context, i);
+                        gpuAccelerator = i.CreateCLAccelerator(context);
                     }
                 }
             }
+            if (gpuAccelerator == null && UseCPUAccelerator) gpuAccelerator = context.CreateCPUAccelerator(0);
         }
 
         public static bool IsGPUAvailable()
