@@ -61,6 +61,12 @@ namespace ImageTileCropper.Tests
         }
 
         [Fact]
+        public void CropOfAnEmptyMaskReturnsNull()
+        {
+            Assert.Null(new Cropper().Crop(new byte[8, 6], 4, 2));
+        }
+
+        [Fact]
         public void CropRejectsBadArguments()
         {
             Cropper cropper = new Cropper();

@@ -58,6 +58,14 @@ namespace TileOptimizer.Tests
     }
 
     [Fact]
+    public void OptimizeOnATransparentImageReturnsNoTiles()
+    {
+      List<Tile> tiles = TileOptimizer.Optimize(new Bitmap(16, 16), 8, 16, out int tiles8x8);
+      Assert.Empty(tiles);
+      Assert.Equal(0, tiles8x8);
+    }
+
+    [Fact]
     public void Reduce16x16TilesShrinksMostlyEmptyTiles()
     {
       Bitmap bmp = new Bitmap(32, 16);

@@ -113,6 +113,8 @@ namespace ImageTileCropper
             
             //Copies the data back to the CPU and generates the nodes
             ArrayList<CropNode> result = new ArrayList<CropNode>();
+            // No uncovered pixel was found, so no tile is placed.
+            if (minX < 0) return result;
             // Small tiles are tried only while the small-tile limit has room.
             if (null == n && CropNode.SmallSizeTileLimit > 0 || null != n && n.CostSmall < CropNode.SmallSizeTileLimit)
             {
@@ -245,7 +247,8 @@ namespace ImageTileCropper
             int minx = int.MaxValue;
             int dif = int.MaxValue;
             // -1 remains in both slots when the view is empty. If every row holds int.MaxValue,
-            // nothing changes either.
+            // min[0] keeps -1 (a tied row may still move min[2]), and Execute reads that as
+            // nothing left to cover.
             min[0] = -1;
             min[2] = -1;
             for (int i = 0; i < minxsL.Extent.X; i++)

@@ -117,7 +117,7 @@ namespace TileOptimizer
 
     /// <summary>
     /// Picks the uncovered pixel with the fewest small plus big placements. Returns nulls when no
-    /// pixel has any placement, so callers must only reach here while pixels remain.
+    /// pixel has any placement, as when none remains; Optimize then places no tile.
     /// </summary>
     public virtual (int, Options, Options) GetBestOption(byte[] m, int smallSize, int bigSize)
     {

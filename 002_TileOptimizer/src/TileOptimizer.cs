@@ -85,7 +85,7 @@ namespace TileOptimizer
 
       var (_, small, big) = p.GetBestOption(smallSize, bigSize);
       
-      if (small.TotalOptions > 0 && Node.SmallSizeTileLimit > 0)
+      if (small?.TotalOptions > 0 && Node.SmallSizeTileLimit > 0)
       {
         for (int x = small.MinX; x <= small.MaxX; ++x)
         {
@@ -97,7 +97,7 @@ namespace TileOptimizer
         }
       }
 
-      if (big.TotalOptions > 0)
+      if (big?.TotalOptions > 0)
       {
         for (int x = big.MinX; x <= big.MaxX; ++x)
         {
