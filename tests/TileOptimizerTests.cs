@@ -40,6 +40,8 @@ namespace TileOptimizer.Tests
       Bitmap bmp = LShape();
       List<Tile> tiles = TileOptimizer.Optimize(bmp, 8, 16, out int tiles8x8);
       AssertCoversOpaque(bmp, tiles);
+      // 8x8 at the top of the bar, 16x16 at the corner, 8x8 at the end of the foot.
+      Assert.Equal(3, tiles.Count);
       Assert.Equal(tiles.FindAll(t => t.Width == 8).Count, tiles8x8);
 
       int limit = Node.SmallSizeTileLimit;
