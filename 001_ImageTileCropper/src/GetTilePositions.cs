@@ -108,8 +108,9 @@ namespace ImageTileCropper
             HardwareAcceleratorManager.GPUAccelerator.Synchronize();
             int minX;
             int minY;
-            minX = min.GetAsArray1D()[0];
-            minY = min.GetAsArray1D()[2];
+            int[] mins = min.GetAsArray1D();
+            minX = mins[0];
+            minY = mins[2];
             
             //Copies the data back to the CPU and generates the nodes
             ArrayList<CropNode> result = new ArrayList<CropNode>();
