@@ -42,11 +42,12 @@ namespace ImageTileCropper
             else
             {
                 // Every OpenCL GPU in the list creates an accelerator, and each one replaces the
-                // previous.
+                // previous, which is disposed.
                 foreach (var i in context.GetCLDevices())
                 {
                     if (i.DeviceType == CLDeviceType.CL_DEVICE_TYPE_GPU)
                     {
+                        gpuAccelerator?.Dispose();
                         gpuAccelerator = i.CreateCLAccelerator(context);
                     }
                 }
@@ -64,17 +65,15 @@ namespace ImageTileCropper
 
         public static void Dispose()
         {
+            if (gpuAccelerator != null)
+            {
+                gpuAccelerator.Dispose();
+                gpuAccelerator = null;
+            }
             if (context != null)
             {
                 context.Dispose();
                 context = null;
-            }
-            // Reading GPUAccelerator here goes through the getter, which may create an accelerator
-            // first.
-            if (GPUAccelerator != null)
-            {
-                GPUAccelerator.Dispose();
-                gpuAccelerator = null;
             }
         }
 
