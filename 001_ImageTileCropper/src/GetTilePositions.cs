@@ -372,8 +372,8 @@ namespace ImageTileCropper
                 }
             }
 
-            // If the tile with the most pixels does not reach the lowest pixel found, the
-            // lowest-reaching tile is used instead.
+            // The tile with the most pixels is kept when it does not reach the lowest pixel found.
+            // When it does, it is the first tile that reaches it, maxI, as no lower tile holds more.
             if (maxtile - (maxPixelsAddedI + realy) < size)
             {
                 maxPixelsAddedI = maxI;
