@@ -2,8 +2,6 @@ using System;
 using C5;
 using ILGPU;
 using ILGPU.Runtime;
-using Index1 = ILGPU.Index1D;
-using Index2 = ILGPU.Index2D;
 
 namespace ImageTileCropper
 {
@@ -18,13 +16,13 @@ namespace ImageTileCropper
         /// The kernels load when the class is first used, through the shared accelerator, so a
         /// device must exist by then.
         /// </summary>
-        static Action<Index1, ArrayView<int>, int> clearArrayKernel = HardwareAcceleratorManager.GPUAccelerator.LoadAutoGroupedStreamKernel<Index1, ArrayView<int>, int>(clearArrayStrategy);
-        static Action<Index2, ArrayView2D<byte, Stride2D.DenseY>, ArrayView2D<byte, Stride2D.DenseY>> copyMemoryBufferKernel = HardwareAcceleratorManager.GPUAccelerator.LoadAutoGroupedStreamKernel<Index2, ArrayView2D<byte, Stride2D.DenseY>, ArrayView2D<byte, Stride2D.DenseY>>(copyMemoryBufferStrategy);
-        static Action<Index2, ArrayView2D<byte, Stride2D.DenseY>, Index2, byte> clearAreaKernel = HardwareAcceleratorManager.GPUAccelerator.LoadAutoGroupedStreamKernel<Index2, ArrayView2D<byte, Stride2D.DenseY>, Index2, byte>(clearAreaStrategy);
+        static Action<Index1D, ArrayView<int>, int> clearArrayKernel = HardwareAcceleratorManager.GPUAccelerator.LoadAutoGroupedStreamKernel<Index1D, ArrayView<int>, int>(clearArrayStrategy);
+        static Action<Index2D, ArrayView2D<byte, Stride2D.DenseY>, ArrayView2D<byte, Stride2D.DenseY>> copyMemoryBufferKernel = HardwareAcceleratorManager.GPUAccelerator.LoadAutoGroupedStreamKernel<Index2D, ArrayView2D<byte, Stride2D.DenseY>, ArrayView2D<byte, Stride2D.DenseY>>(copyMemoryBufferStrategy);
+        static Action<Index2D, ArrayView2D<byte, Stride2D.DenseY>, Index2D, byte> clearAreaKernel = HardwareAcceleratorManager.GPUAccelerator.LoadAutoGroupedStreamKernel<Index2D, ArrayView2D<byte, Stride2D.DenseY>, Index2D, byte>(clearAreaStrategy);
         static Action<KernelConfig, ArrayView2D<byte, Stride2D.DenseY>, int, int, ArrayView<int>> countPixelsInAreaKernel = HardwareAcceleratorManager.GPUAccelerator.LoadStreamKernel<ArrayView2D<byte, Stride2D.DenseY>, int, int, ArrayView<int>>(countPixelsInAreaStrategy);
-        static Action<Index1, ArrayView2D<byte, Stride2D.DenseY>, ArrayView<int>> getMinXStep1Kernel = HardwareAcceleratorManager.GPUAccelerator.LoadAutoGroupedStreamKernel<Index1, ArrayView2D<byte, Stride2D.DenseY>, ArrayView<int>>(getMinXStep1);
-        static Action<Index1, ArrayView<int>, ArrayView<int>, int> getMinXStep2Kernel = HardwareAcceleratorManager.GPUAccelerator.LoadAutoGroupedStreamKernel<Index1, ArrayView<int>, ArrayView<int>, int>(getMinXStep2);
-        static Action<Index1, ArrayView2D<byte, Stride2D.DenseY>, ArrayView2D<int, Stride2D.DenseY>, int, int, int> getCandidatesNewTilesKernel = HardwareAcceleratorManager.GPUAccelerator.LoadAutoGroupedStreamKernel<Index1, ArrayView2D<byte, Stride2D.DenseY>, ArrayView2D<int, Stride2D.DenseY>, int, int, int>(getCandidatesNewTiles);
+        static Action<Index1D, ArrayView2D<byte, Stride2D.DenseY>, ArrayView<int>> getMinXStep1Kernel = HardwareAcceleratorManager.GPUAccelerator.LoadAutoGroupedStreamKernel<Index1D, ArrayView2D<byte, Stride2D.DenseY>, ArrayView<int>>(getMinXStep1);
+        static Action<Index1D, ArrayView<int>, ArrayView<int>, int> getMinXStep2Kernel = HardwareAcceleratorManager.GPUAccelerator.LoadAutoGroupedStreamKernel<Index1D, ArrayView<int>, ArrayView<int>, int>(getMinXStep2);
+        static Action<Index1D, ArrayView2D<byte, Stride2D.DenseY>, ArrayView2D<int, Stride2D.DenseY>, int, int, int> getCandidatesNewTilesKernel = HardwareAcceleratorManager.GPUAccelerator.LoadAutoGroupedStreamKernel<Index1D, ArrayView2D<byte, Stride2D.DenseY>, ArrayView2D<int, Stride2D.DenseY>, int, int, int>(getCandidatesNewTiles);
 
         private MemoryBuffer1D<int, Stride1D.Dense> minLine;
         private MemoryBuffer1D<int, Stride1D.Dense> min;
@@ -86,31 +84,29 @@ namespace ImageTileCropper
                 CropNode o = n;
                 // The parent chain is replayed onto a fresh copy because nodes hold no mask of
                 // their own.
-                copyMemoryBufferKernel((Index2)tmpBpBuffer.Extent, bpBuffer, tmpBpBuffer);
+                copyMemoryBufferKernel((Index2D)tmpBpBuffer.Extent, bpBuffer, tmpBpBuffer);
                 HardwareAcceleratorManager.GPUAccelerator.Synchronize();
                 while (null != o)
                 {
                     // Writing 2 marks covered pixels so the kernels, which test only for 1, skip
                     // them. Parts of a tile outside the image are dropped by the kernel.
-                    clearAreaKernel(new Index2(o.Size, o.Size), tmpBpBuffer, new Index2(o.X, o.Y), 2);
+                    clearAreaKernel(new Index2D(o.Size, o.Size), tmpBpBuffer, new Index2D(o.X, o.Y), 2);
                     o = o.Father;
                 }
                 HardwareAcceleratorManager.GPUAccelerator.Synchronize();
             }
 
             //Invokes the GPU kernel
-            getMinXStep1Kernel((Index1)outputBPBuffer.Extent.Y, outputBPBuffer, minLine.View);
+            getMinXStep1Kernel((Index1D)outputBPBuffer.Extent.Y, outputBPBuffer, minLine.View);
             HardwareAcceleratorManager.GPUAccelerator.Synchronize();
             int startY = 0;
             // The parent's row is passed so that ties on x go to the nearest later row.
             if (null != n) startY = n.Y;
             getMinXStep2Kernel(1, minLine.View, min.View, startY);
             HardwareAcceleratorManager.GPUAccelerator.Synchronize();
-            int minX;
-            int minY;
             int[] mins = min.GetAsArray1D();
-            minX = mins[0];
-            minY = mins[2];
+            int minX = mins[0];
+            int minY = mins[2];
             
             //Copies the data back to the CPU and generates the nodes
             ArrayList<CropNode> result = new ArrayList<CropNode>();
@@ -146,7 +142,7 @@ namespace ImageTileCropper
         /// <param name="index">Index of the thread</param>
         /// <param name="Array">Pointer to the array</param>
         /// <param name="value">Value to store in the array</param>
-        private static void clearArrayStrategy(Index1 index, ArrayView<int> Array, int value)
+        private static void clearArrayStrategy(Index1D index, ArrayView<int> Array, int value)
         {
             Array[index] = value;
         }
@@ -158,7 +154,7 @@ namespace ImageTileCropper
         /// <param name="buffer">Image to modify</param>
         /// <param name="offset">Offset of the top-left corner of the region to modify</param>
         /// <param name="value">Value to write</param>
-        private static void clearAreaStrategy(Index2 index, ArrayView2D<byte, Stride2D.DenseY> buffer, Index2 offset, byte value)
+        private static void clearAreaStrategy(Index2D index, ArrayView2D<byte, Stride2D.DenseY> buffer, Index2D offset, byte value)
         {
             int x = index.X + offset.X;
             if (x < 0 || x >= buffer.Extent.X)
@@ -180,7 +176,7 @@ namespace ImageTileCropper
         /// <param name="index">Index of the thread</param>
         /// <param name="source">The input image</param>
         /// <param name="target">The output image</param>
-        private static void copyMemoryBufferStrategy(Index2 index, ArrayView2D<byte, Stride2D.DenseY> source, ArrayView2D<byte, Stride2D.DenseY> target)
+        private static void copyMemoryBufferStrategy(Index2D index, ArrayView2D<byte, Stride2D.DenseY> source, ArrayView2D<byte, Stride2D.DenseY> target)
         {
             target[index] = source[index];
         }
@@ -220,7 +216,7 @@ namespace ImageTileCropper
         /// <param name="index">Index of the thread</param>
         /// <param name="buffer">Image to check</param>
         /// <param name="minxsL">Rows to store results</param>
-        private static void getMinXStep1(Index1 index, ArrayView2D<byte, Stride2D.DenseY> buffer, ArrayView<int> minxsL)
+        private static void getMinXStep1(Index1D index, ArrayView2D<byte, Stride2D.DenseY> buffer, ArrayView<int> minxsL)
         {
             // int.MaxValue marks a row with no uncovered pixel, so step 2 never picks it while any
             // other row has one.
@@ -243,7 +239,7 @@ namespace ImageTileCropper
         /// <param name="minxsL">Rows to check</param>
         /// <param name="min">Global minimum results</param>
         /// <param name="y">Y to consider</param>
-        private static void getMinXStep2(Index1 index, ArrayView<int> minxsL, ArrayView<int> min, int y)
+        private static void getMinXStep2(Index1D index, ArrayView<int> minxsL, ArrayView<int> min, int y)
         {
             int minx = int.MaxValue;
             int dif = int.MaxValue;
@@ -289,7 +285,7 @@ namespace ImageTileCropper
         /// <param name="offX">x to check</param>
         /// <param name="offY">starting y to check</param>
         /// <param name="size">size of the tile</param>
-        private static void getCandidatesNewTiles(Index1 index, ArrayView2D<byte, Stride2D.DenseY> source, ArrayView2D<int, Stride2D.DenseY> eval, int offX, int offY, int size)
+        private static void getCandidatesNewTiles(Index1D index, ArrayView2D<byte, Stride2D.DenseY> source, ArrayView2D<int, Stride2D.DenseY> eval, int offX, int offY, int size)
         {
             // These defaults stay when the tile's top row is above the image: no rows, no pixels.
             eval[index, 0] = int.MaxValue;
