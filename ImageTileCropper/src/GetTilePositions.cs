@@ -301,22 +301,22 @@ namespace ImageTileCropper
             if (endY > source.Extent.Y) endY = (int)source.Extent.Y;
             //It's better to store the results in local variables than in the array and only store the final result at the end
             int count = 0;
-            int eY = int.MaxValue;
-            int sY = int.MinValue;
+            int topY = int.MaxValue;
+            int bottomY = int.MinValue;
             for (int i = offX; i < endX; i++)
             {
                 for (int j = y; j < endY; j++)
                 {
                     if (source[i, j] == 1)
                     {
-                        if (j > sY) sY = j;
-                        if (j < eY) eY = j;
+                        if (j > bottomY) bottomY = j;
+                        if (j < topY) topY = j;
                         count++;
                     }
                 }
             }
-            eval[index, 0] = eY;
-            eval[index, 1] = sY;
+            eval[index, 0] = topY;
+            eval[index, 1] = bottomY;
             eval[index, 2] = count;
         }
 
