@@ -80,7 +80,7 @@ namespace TileOptimizer
       float nodeArea  = bigSize * bigSize;
       // The mask m already has the parent's tiles cleared, so only pixels newly covered by t are
       // subtracted from the parent's remainder.
-      int remainingArea = Parent.AreaHeuristic - op.GetReimingArea(m, new List<Tile>() { t });
+      int remainingArea = Parent.AreaHeuristic - op.GetRemainingArea(m, new List<Tile>() { t });
       Heuristic       = (int) Math.Ceiling(remainingArea / nodeArea);
       AreaHeuristic   = remainingArea;
 

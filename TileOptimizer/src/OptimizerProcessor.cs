@@ -62,9 +62,9 @@ namespace TileOptimizer
     /// Counts set pixels under the tiles without changing m; overlapping tiles count a shared pixel
     /// twice.
     /// </summary>
-    public virtual int GetReimingArea(byte[] m, List<Tile> tiles)
+    public virtual int GetRemainingArea(byte[] m, List<Tile> tiles)
     {
-      int reimingArea = 0;
+      int remainingArea = 0;
       foreach (var t in tiles)
       {
         // Stops at maxX/maxY since nothing opaque lies beyond them, which also keeps indexes
@@ -75,12 +75,12 @@ namespace TileOptimizer
           {
             if (m[x + y * Width] == 0) continue;
 
-            reimingArea++;
+            remainingArea++;
           }
         }
       }
 
-      return reimingArea;
+      return remainingArea;
     }
 
     /// <summary>
@@ -92,7 +92,7 @@ namespace TileOptimizer
       // copy original data
       mask.CopyTo(m, 0);
 
-      int reimingArea = 0;
+      int coveredArea = 0;
       foreach (var t in tiles)
       {
         for (int x = t.X, lX = 0; lX < t.Width && x <= maxX; ++x, ++lX)
@@ -101,13 +101,13 @@ namespace TileOptimizer
           {
             if (m[x + y * Width] == 0) continue;
 
-            reimingArea++;
+            coveredArea++;
             m[x + y * Width] = 0;
           }
         }
       }
 
-      return reimingArea;
+      return coveredArea;
     }
 
     public virtual (int, Options, Options) GetBestOption(int smallSize, int bigSize)
