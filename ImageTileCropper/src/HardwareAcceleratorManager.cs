@@ -43,12 +43,12 @@ namespace ImageTileCropper
             {
                 // Every OpenCL GPU in the list creates an accelerator, and each one replaces the
                 // previous, which is disposed.
-                foreach (var i in context.GetCLDevices())
+                foreach (var device in context.GetCLDevices())
                 {
-                    if (i.DeviceType == CLDeviceType.CL_DEVICE_TYPE_GPU)
+                    if (device.DeviceType == CLDeviceType.CL_DEVICE_TYPE_GPU)
                     {
                         gpuAccelerator?.Dispose();
-                        gpuAccelerator = i.CreateCLAccelerator(context);
+                        gpuAccelerator = device.CreateCLAccelerator(context);
                     }
                 }
             }
